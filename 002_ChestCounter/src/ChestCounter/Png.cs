@@ -19,7 +19,9 @@ public static class Png
         return c;
     }).ToArray();
 
-    public static void Write(string path, int width, int height, byte[] bgra)
+    public static void Write(string path, int width, int height, byte[] bgra) => File.WriteAllBytes(path, Encode(width, height, bgra));
+
+    public static byte[] Encode(int width, int height, byte[] bgra)
     {
         var raw = new MemoryStream();
         for (var y = 0; y < height; y++)
@@ -42,7 +44,7 @@ public static class Png
             raw.CopyTo(z);
         }
 
-        using var png = File.Create(path);
+        var png = new MemoryStream();
         png.Write([137, 80, 78, 71, 13, 10, 26, 10]);
         var ihdr = new byte[13];
         BE(ihdr, 0, (uint)width);
@@ -53,6 +55,7 @@ public static class Png
         Chunk(png, "IHDR", ihdr);
         Chunk(png, "IDAT", deflated.ToArray());
         Chunk(png, "IEND", []);
+        return png.ToArray();
     }
 
     private static void BE(byte[] b, int o, uint v)

@@ -70,6 +70,11 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
     // TreasureHandler archetype guids ever exported
     private readonly Dictionary<uint, string> _treasureHandlerGuids = new();
 
+    public ReplayAnalyzer() : base(new StderrLogger())
+    {
+        if (ProbeDebug) UnknownFieldSink = ProbeSink;
+    }
+
     static ReplayAnalyzer()
     {
         NetFieldParser.AliasResolver = path =>
@@ -182,6 +187,10 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
     protected override void OnNetDeltaRead(uint channelIndex, NetDeltaUpdate update)
     {
         base.OnNetDeltaRead(channelIndex, update);
+        // An AbilitySpec that grants a TreasureHandler seen exported: the channel's actor owns it.
+        if (!update.Deleted && update.Export is GrantedAbility { Ability: { } granted } && _treasureHandlerGuids.TryGetValue(granted, out var handler) &&
+            Channels[(int)channelIndex]?.ActorId is { } owner)
+            _grants.Add(new GrantEvent(Now, owner, update.ElementIndex, handler));
         if (update.Export is GrantedAbility ability && Environment.GetEnvironmentVariable("CHESTCOUNTER_DEBUG") is "1" or "2")
             Console.Error.WriteLine($"DBG ability {Now,7:F1}s ch{channelIndex} idx={update.ElementIndex} del={update.Deleted} ability={CleanName(PathOf(ability.Ability))} src={CleanName(PathOf(ability.SourceObject))}");
     }

@@ -7,7 +7,7 @@ namespace ChestCounter;
 
 public static class ReportWriter
 {
-    /// <summary>Analyse des replays en cours. Set par Program ; la page la montre et s'actualise.</summary>
+    /// <summary>Analyse des replays en cours. Set par Tracker ; la page la montre et s'actualise.</summary>
     public static volatile ScanProgress? Progress;
     /// <summary>
     /// .team elements stay hidden until body has the showteam class, which the page script sets
@@ -109,15 +109,15 @@ public static class ReportWriter
         + "stroke-width=\"2\" stroke-linejoin=\"round\"/></svg>";
 
     /// <summary>Décide quelles parties comptent comme « cette session ».
-    /// Posé par Program juste avant de régénérer. Sans filtre, une partie compte
+    /// Posé par MainWindow juste avant de régénérer. Sans filtre, une partie compte
     /// si elle s'est terminée après le démarrage du suivi.</summary>
     public static Func<MatchRecord, bool>? SessionFilter { get; set; }
 
-    /// <summary>Point d'entrée de l'affichage (overlay). Posé par Program.
+    /// <summary>Point d'entrée de l'affichage (overlay). Posé par MainWindow.
     /// Par défaut, le montage écrit overlay.html à côté des autres fichiers.</summary>
     public static Action<Store, OverlayView>? OverlayWriter { get; set; }
 
-    /// <summary>Icône de la marque sur l'en-tête. Posé par Program.</summary>
+    /// <summary>Icône de la marque sur l'en-tête. Posé par MainWindow.</summary>
     public static Func<string>? ReportBrandImage { get; set; }
 
     /// <summary>
@@ -138,7 +138,7 @@ public static class ReportWriter
             var shown = Profiles.View(data, config);
             WriteAtomic(store.ReportPath, Report(config, shown, Profiles.List(data, config)));
 
-            WriteOverlay(store, OverlayModel.Build(shown));
+            WriteOverlay(store, OverlayModel.Build(shown, null, false));
             WriteAtomic(store.CsvPath, Csv(shown));
         }
         catch (Exception ex)
@@ -165,7 +165,7 @@ public static class ReportWriter
     /// <summary>Debut de cette session : fixe au demarrage du suivi.</summary>
     public static readonly DateTime SessionStartUtc = DateTime.UtcNow;
 
-    /// <summary>Vrai si la partie appartient à cette session : filtre posé par Program,
+    /// <summary>Vrai si la partie appartient à cette session : filtre posé par MainWindow,
     /// sinon fin de partie après le démarrage du suivi (deux minutes de marge).</summary>
     public static bool IsThisSession(MatchRecord m)
     {
@@ -221,7 +221,7 @@ public static class ReportWriter
 
     public static string Report(Config config, TrackerData data, IReadOnlyList<Profile> profiles)
     {
-        // Progress is volatile and Program can clear it at any time, so it is read once here. That
+        // Progress is volatile and Tracker can clear it at any time, so it is read once here. That
         // keeps the refresh interval and the loading card in agreement for this render.
         var progress = Progress;
         // Newest first: the player name below comes from the most recent match that has one, and

@@ -143,7 +143,7 @@ public sealed class MapPlan
         if (!MapCatalog.Current.Points.Any(p => p.Id == id) || !Enum.IsDefined(review)) return;
         BeforeChange();
         // None is stored as no entry, so Reviews only holds real marks.
-        if (review == MapReview.None) State.Reviews!.Remove(id); else State.Reviews![id] = review;
+        if (review == MapReview.Pending) State.Reviews!.Remove(id); else State.Reviews![id] = review;
     }
 
     public void ResetReviews() { BeforeChange(); State.Reviews!.Clear(); }
