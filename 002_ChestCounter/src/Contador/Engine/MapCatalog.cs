@@ -142,7 +142,7 @@ public sealed class MapPlan
         // Unknown ids and undefined values are ignored without pushing an undo entry.
         if (!MapCatalog.Current.Points.Any(p => p.Id == id) || !Enum.IsDefined(review)) return;
         BeforeChange();
-        // None is stored as no entry, so Reviews only holds real marks.
+        // Pending is stored as no entry, so Reviews only holds real marks.
         if (review == MapReview.Pending) State.Reviews!.Remove(id); else State.Reviews![id] = review;
     }
 

@@ -77,11 +77,10 @@ public sealed record PlayerReport
             Sources = treasures.GroupBy(f => f.SourceLabel).OrderByDescending(g => g.Count())
                 .Select(g => new ReportCount(g.Key, g.LongCount(), g.Any(f => !f.SourceIsChest) ? "Fiabilidad baja: origen distinto de un cofre" : g.Any(f => !f.OriginDirectlyObserved) ? "Origen atribuido; no verificado" : "Origen observado directamente")).ToList(),
             Finds = allTreasures,
-            Latest = scoped.Take(100).Select(m => new ReportMatch(When(m), Pretty.Playlist(m.Playlist), Pretty.Placement(m), m.ChestsOpened,
-                string.Join(" · ", m.TreasureFinds.Select(f => f.DisplayName)))).ToList()
+            Latest = scoped.Take(100).Select(ReportMatch.From).ToList()
         };
     }
-    private static string When(MatchRecord match) => (match.MatchStartUtc ?? match.AnalyzedAtUtc).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
+    internal static string When(MatchRecord match) => (match.MatchStartUtc ?? match.AnalyzedAtUtc).ToLocalTime().ToString("dd/MM/yyyy HH:mm");
     private static ReportTreasure Find(MatchRecord match, TreasureFind find, bool team)
     {
         string when = When(match);
