@@ -152,15 +152,15 @@ public sealed class Dashboard : INotifyPropertyChanged
     public Contador.Engine.PlayerReport Report { get; private set; } = new();
     public string MatchState { get; set; } = "Esperando partida";
     public string SessionDetail { get; set; } = "0 partidas desde que abriste la app";
-    List<MatchRow> rows = new();
-    public ObservableCollection<MatchRow> Recent { get; } = new();
-    public ObservableCollection<MatchRow> History { get; } = new();
+    List<Contador.Engine.ReportMatch> rows = new();
+    public ObservableCollection<Contador.Engine.ReportMatch> Recent { get; } = new();
+    public ObservableCollection<Contador.Engine.ReportMatch> History { get; } = new();
     string search = "";
     IReadOnlyList<ChestCounter.MatchRecord> teamSources = [];
     IReadOnlyList<ChestCounter.MatchRecord> teamImports = [];
     public ObservableCollection<TeamChoice> TeamMatches { get; } = new();
     public sealed record TeamChoice(string Key, string Label, ChestCounter.MatchRecord Match);
-    MatchRow? selected;
+    Contador.Engine.ReportMatch? selected;
     TeamChoice? selectedTeamMatch;
     public TeamChoice? SelectedTeamMatch
     {
@@ -265,7 +265,7 @@ public sealed class Dashboard : INotifyPropertyChanged
         string Player,
         string File,
         string Count);
-    public MatchRow? SelectedMatch
+    public Contador.Engine.ReportMatch? SelectedMatch
     {
         get => selected;
         set { selected = value; Changed(nameof(SelectedMatch)); Changed(nameof(MatchDetail)); }
@@ -303,7 +303,7 @@ public sealed class Dashboard : INotifyPropertyChanged
         // below make an empty period show 0 instead.
         var average = matches.Count == 0 ? 0 : matches.Average(m => m.ChestsOpened);
         Stats = $"{matches.Count} partidas · {matches.Sum(m => m.TreasureFinds.Count)} recompensas registradas\nMedia {average:0.0} · Récord {matches.Select(m => m.ChestsOpened).DefaultIfEmpty().Max()} cofres";
-        rows = ordered.Select(MatchRow.From).ToList();
+        rows = ordered.Select(Contador.Engine.ReportMatch.From).ToList();
         // Rows are already newest first, so Recent holds the four latest matches.
         Recent.Clear(); foreach (var r in rows.Take(4)) Recent.Add(r);
         EmptyMessage = matches.Count == 0 ? "No hay partidas para esta cuenta en el período elegido. Cambia las fechas en Ajustes o juega una partida con las repeticiones activadas." : "";
