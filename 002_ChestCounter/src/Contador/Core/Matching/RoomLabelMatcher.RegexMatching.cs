@@ -35,9 +35,9 @@ public sealed partial class RoomLabelMatcher
 
     /// <summary>First pass: chest counter line and optional compact quantity.</summary>
     [GeneratedRegex(ChestQuantityPattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex ChestQuantityRegexMatcher();
+    internal static partial Regex ChestQuantityRegexMatcher();
 
     /// <summary>Second pass: in-text XP / PE amount.</summary>
     [GeneratedRegex(NumberMetricXpPattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)]
-    private static partial Regex NumberMetricRegexMatcher();
+    internal static partial Regex NumberMetricRegexMatcher();
 }
