@@ -95,7 +95,7 @@ public partial class MainWindow : Window
             session.SetPaused(vm.Paused);
             session.Start();
             vm.VisualCaptureEnabled = true;
-            vm.VisualPhase = recording ? LiveCountPhase.InMatch : LiveCountPhase.WaitingForMatch;
+            vm.VisualPhase = recording ? LiveCountPhase.Counting : LiveCountPhase.Waiting;
             vm.VisualDiagnostic = "Esperando el primer aviso de cofre.";
             vm.Changed(nameof(Dashboard.VisualDiagnostic));
             visualMessage = recording ? "Activado. Vuelve a Fortnite para empezar a contar."
@@ -240,7 +240,7 @@ public partial class MainWindow : Window
         vm.NotifyAll();
         try
         {
-            string json = await Task.Run(() => ReplayDiagnostics.Export(data, config, AppVersion.Full));
+            string json = await Task.Run(() => ReplayDiagnostics.Export(data, config, AppInfo.VersionText));
             await File.WriteAllTextAsync(dialog.FileName, json);
             vm.Footer = "Diagnóstico guardado: tamaños, fechas y categorías. Sin nombres, rutas, claves ni repeticiones.";
         }
@@ -406,28 +406,28 @@ public partial class MainWindow : Window
         UpdateStatus.Text = "Buscando una nueva versión…";
         try
         {
-            var result = await new ReleaseChecker(ReleaseHttp).CheckAsync(Version.Parse(AppVersion.Full), releaseCancellation.Token);
+            var result = await new ReleaseChecker(ReleaseHttp).CheckAsync(Version.Parse(AppInfo.VersionText), releaseCancellation.Token);
             // The window may have begun closing during the await. After that, controls are not
             // touched.
             if (closing) return;
             UpdateStatus.Text = result.State switch
             {
-                ReleaseCheckState.UpToDate => "Ya tienes la última versión. Instalada: " + AppVersion.Display + ".",
-                ReleaseCheckState.Newer => $"Hay una nueva versión: {result.Version}.",
+                ReleaseCheckState.Current => "Ya tienes la última versión. Instalada: " + AppInfo.VersionText + ".",
+                ReleaseCheckState.Available => $"Hay una nueva versión: {result.Version}.",
                 _ => "No se pudo comprobar. Revisa tu conexión e inténtalo más tarde."
             };
             // An unavailable result leaves releaseAvailable and the notice as they were, so a
             // failed check does not hide an update that was already found.
             if (result.State != ReleaseCheckState.Unavailable)
             {
-                releaseAvailable = result.State == ReleaseCheckState.Newer;
+                releaseAvailable = result.State == ReleaseCheckState.Available;
                 UpdateNotice.Visibility = releaseAvailable ? Visibility.Visible : Visibility.Collapsed;
                 UpdateNoticeText.Text = releaseAvailable ? $"Contador {result.Version} está disponible" : "";
             }
             SidebarUpdateStatus.Text = result.State switch
             {
-                ReleaseCheckState.UpToDate => "Ya tienes la última versión.",
-                ReleaseCheckState.Newer => $"Versión {result.Version} disponible.",
+                ReleaseCheckState.Current => "Ya tienes la última versión.",
+                ReleaseCheckState.Available => $"Versión {result.Version} disponible.",
                 _ => "No se pudo comprobar. Inténtalo de nuevo."
             };
             SidebarUpdateButton.ToolTip = releaseAvailable ? "Abrir la nueva versión en las descargas oficiales de GitHub" : "Comprobar si hay una versión nueva en GitHub";
@@ -507,6 +507,11 @@ public partial class MainWindow : Window
         InitializeComponent();
         DataContext = vm;
         ReportPanel.OpenHtmlRequested += async (_, _) => await OpenHtmlReportAsync();
+        SummaryPanel.HistoryRequested += HistoryClick;
+        SummaryPanel.ReportRequested += ReportPageClick;
+        SummaryPanel.StatisticsRequested += StatisticsClick;
+        SummaryPanel.ToggleLiveRequested += VisualCaptureClick;
+        SummaryPanel.LivePanel.ToggleRequested += VisualCaptureClick;
 
         // All console output from the libraries used here is discarded.
         Console.SetOut(TextWriter.Null);
@@ -523,7 +528,7 @@ public partial class MainWindow : Window
         sessionCounter.ExcludeHistory(data);
         ReportWriter.SessionFilter = sessionCounter.Includes;
         ReportWriter.ReportBrandImage = () => "data:image/png;base64," + Convert.ToBase64String(TokenIcon.Frame(128));
-        overlayPublisher = new OverlayPublisher(sessionCounter.Overlay(Profiles.View(data, config)), model =>
+        overlayPublisher = new OverlayPublisher(sessionCounter.Overlay(Profiles.View(data, config), false), model =>
         {
             // The native overlay is updated only after it has started. The overlay file is written
             // either way.

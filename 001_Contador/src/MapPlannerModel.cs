@@ -77,7 +77,7 @@ public sealed class MapPlannerModel:INotifyPropertyChanged{readonly string state
  /// so a failed write leaves the previous file as it was.
  /// </summary>
  void Save(){Plan.State.Layers=[.. Layers.Where(layer=>layer.Visible).Select(layer=>layer.Key)];if(statePath==null||!canSave)return;try{Directory.CreateDirectory(Path.GetDirectoryName(statePath)!);var temp=statePath+".tmp";File.WriteAllText(temp,JsonSerializer.Serialize(Plan.State),new System.Text.UTF8Encoding(false));File.Move(temp,statePath,true);SaveMessage="Plan y marcas guardados solo en este equipo.";}catch(Exception e)when(e is IOException||e is UnauthorizedAccessException){SaveMessage="No se pudo guardar el plan del mapa. Revisa permisos y espacio en la carpeta de datos de Ajustes.";}Notify(nameof(SaveMessage));}
- static string ReviewName(MapReview state)=>state switch{MapReview.Reviewed=>"Revisado manualmente",MapReview.NoLoot=>"Revisado: no había botín",_=>"Pendiente"};
+ static string ReviewName(MapReview state)=>state switch{MapReview.Checked=>"Revisado manualmente",MapReview.Empty=>"Revisado: no había botín",_=>"Pendiente"};
  /// <summary>
  /// A null property name tells WPF that every property changed.
  /// </summary>

@@ -44,7 +44,7 @@ public sealed class MapTileCache : IDisposable
         // Redirects are off, so a tile comes only from its own URL. A timeout surfaces as a
         // cancellation and gets the two-minute retry delay.
         var client = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false }) { Timeout = TimeSpan.FromSeconds(8) };
-        client.DefaultRequestHeaders.UserAgent.ParseAdd($"Contador/{AppVersion.Full}");
+        client.DefaultRequestHeaders.UserAgent.ParseAdd($"Contador/{ChestCounter.AppInfo.VersionText}");
         return client;
     }
 

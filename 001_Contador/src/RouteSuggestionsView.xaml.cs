@@ -54,7 +54,7 @@ public partial class RouteSuggestionsView : UserControl
     {
         var window = new Window
         {
-            Title = "Mapa interactivo · Contador " + AppVersion.Display,
+            Title = "Mapa interactivo · Contador " + ChestCounter.AppInfo.VersionText,
             Owner = Window.GetWindow(this), MinWidth = 860, MinHeight = 640, WindowState = WindowState.Maximized,
             Content = new RouteSuggestionsView(Planner, true) { Margin = new Thickness(20) }
         };
@@ -89,7 +89,7 @@ public partial class RouteSuggestionsView : UserControl
     }
     private void MarkChecked(object sender, RoutedEventArgs e) => Planner.Mark(MapReview.Checked);
     private void MarkEmpty(object sender, RoutedEventArgs e) => Planner.Mark(MapReview.Empty);
-    private void MarkPending(object sender, RoutedEventArgs e) => Planner.Mark(MapReview.Unverified);
+    private void MarkPending(object sender, RoutedEventArgs e) => Planner.Mark(MapReview.Pending);
     private void ResetReviews(object sender, RoutedEventArgs e) => Planner.ResetReviews();
     private void AddPointStop(object sender, RoutedEventArgs e) => Planner.AddPointStop();
     private void RemoveStop(object sender, RoutedEventArgs e) => Planner.RemoveStop();

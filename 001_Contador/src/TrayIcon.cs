@@ -58,7 +58,7 @@ public sealed class TrayIcon : IDisposable
             Flags = 0x00000087,
             Callback = CallbackMessage,
             Icon = icon,
-            Tip = "Contador " + AppVersion.Display,
+            Tip = "Contador " + ChestCounter.AppInfo.VersionText,
             Info = "",
             InfoTitle = "",
             Version = 4
@@ -76,7 +76,7 @@ public sealed class TrayIcon : IDisposable
     public void SetBackground(bool background)
     {
         if (disposed) return;
-        data.Tip = "Contador " + AppVersion.Display + (background ? " · En segundo plano" : "");
+        data.Tip = "Contador " + ChestCounter.AppInfo.VersionText + (background ? " · En segundo plano" : "");
         ShellNotifyIcon(1, ref data);
     }
     private IntPtr WindowMessage(IntPtr hwnd, int message, IntPtr wParam, IntPtr lParam, ref bool handled)
