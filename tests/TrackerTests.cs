@@ -93,4 +93,33 @@ public sealed class TrackerTests : IDisposable
         Assert.Equal(["b|1|1"], store.LoadData().ProcessedFiles.Keys);
         Assert.False(tracker.UpgradeIfNeeded());
     }
+
+    [Fact]
+    public void TransientReadFailuresWaitAndAreDroppedAfterThreeOrAtOnceWhenNotTransient()
+    {
+        var policy = new ReplayRetryPolicy();
+        var now = DateTime.UtcNow;
+
+        Assert.True(policy.Schedule("a", new IOException(), now));
+        Assert.False(policy.IsDue("a", now.AddMinutes(1)));
+        Assert.True(policy.IsDue("a", now.AddMinutes(2)));
+        Assert.True(policy.Schedule("a", new TimeoutException(), now));
+        Assert.False(policy.Schedule("a", new IOException(), now));
+        Assert.False(policy.Schedule("b", new InvalidDataException(), now));
+        Assert.False(policy.HasPending);
+    }
+
+    [Fact]
+    public void AFileIsStableOnlyOnceItsSizeAndTimeHaveNotMovedForTheQuietPeriod()
+    {
+        var stability = new ReplayFileStability();
+        var written = DateTime.UtcNow.AddSeconds(-5);
+        var now = DateTime.UtcNow;
+        var quiet = TimeSpan.FromSeconds(1);
+
+        Assert.False(stability.Observe("x", 10, written, now, quiet));
+        Assert.True(stability.Observe("x", 10, written, now.AddSeconds(1), quiet));
+        Assert.False(stability.Observe("x", 11, written, now.AddSeconds(2), quiet));
+        Assert.False(stability.Observe("x", 11, written, now.AddSeconds(2.5), quiet));
+    }
 }
