@@ -22,7 +22,7 @@ public static class NetFieldParser
         .ToDictionary(type => type.GetCustomAttribute<NetFieldExportGroupAttribute>()!.Path);
 
     /// <summary>A new export group for this class path, or null when no group reads it.</summary>
-    public static INetFieldExportGroup? CreateGroup(string path)
+    internal static INetFieldExportGroup? CreateGroup(string path)
     {
         var alias = AliasResolver?.Invoke(path) ??
             (path.EndsWith("_ClassNetCache", StringComparison.Ordinal) ? ClassNetCacheAliasResolver?.Invoke(path) : null);

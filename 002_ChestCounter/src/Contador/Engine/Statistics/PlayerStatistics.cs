@@ -4,9 +4,9 @@ namespace Contador.Engine.Statistics;
 /// hex digits), for a time window ("lifetime", "season") and an input.</summary>
 public sealed record PlayerStatisticsQuery(string NameOrId, bool IsAccountId, string AccountType, string TimeWindow, string Input)
 {
-    public static readonly string[] AccountTypes = ["epic", "psn", "xbl"];
-    public static readonly string[] TimeWindows = ["lifetime", "season"];
-    public static readonly string[] Inputs = ["all", "keyboardMouse", "gamepad", "touch"];
+    private static readonly string[] AccountTypes = ["epic", "psn", "xbl"];
+    private static readonly string[] TimeWindows = ["lifetime", "season"];
+    private static readonly string[] Inputs = ["all", "keyboardMouse", "gamepad", "touch"];
 
     public bool IsValid =>
         (IsAccountId ? NameOrId.Length == 32 && NameOrId.All(char.IsAsciiHexDigit)
