@@ -81,4 +81,22 @@ public class PageTests
         var saved = new MapPlanState { Dataset = "other", Reviews = new() { [chest] = MapReview.Empty } };
         Assert.Empty(new MapPlan(saved).State.Reviews!);
     }
+
+    [Fact]
+    public void ASavedPlanComesBackOnTheNextStartEvenAfterAnUndo()
+    {
+        var chest = MapCatalog.Current.Points.First(point => point.Kind == "chest").Id;
+        var plan = new MapPlan();
+        plan.State.Layers = ["chest"];
+        plan.Mark(chest, MapReview.Empty);
+        plan.AddStop(new RouteNode("Inicio", 1000, 1000));
+        plan.AddStop(new RouteNode("Sobra", 1200, 1200));
+        plan.Undo();
+
+        // Written as MapPlannerModel.Save writes it and read back as its constructor reads it.
+        var restored = new MapPlan(System.Text.Json.JsonSerializer.Deserialize<MapPlanState>(System.Text.Json.JsonSerializer.Serialize(plan.State)));
+        Assert.Equal(MapReview.Empty, restored.State.Reviews![chest]);
+        Assert.Equal(["Inicio"], restored.State.Route!.Select(stop => stop.Name));
+        Assert.Equal(["chest"], restored.State.Layers!);
+    }
 }

@@ -121,6 +121,7 @@ public partial class MainWindow : Window
         vm.VisualCaptureEnabled = false;
         vm.VisualStatus = "Actívalo para ver una estimación de tus cofres mientras juegas.";
         vm.VisualDiagnostic = "El conteo está desactivado.";
+        vm.Changed(nameof(Dashboard.VisualDiagnostic));
         RefreshLiveMatch();
         vm.Changed(nameof(Dashboard.VisualStatus));
         if (!closing && !scanning && !vm.IsBusy) UpdateOverlay();

@@ -113,7 +113,7 @@ public sealed class MapPlan
         State = initial ?? new MapPlanState();
         // Point ids embed DatasetId, so a plan saved against another dataset is discarded
         // entirely.
-        if (State.Dataset != MapCatalog.DatasetId) State = new MapPlanState();
+        if (State.Dataset != MapCatalog.DatasetId) State = new MapPlanState { Dataset = MapCatalog.DatasetId };
         var ids = MapCatalog.Current.Points.Select(p => p.Id).ToHashSet();
         State.Reviews = (State.Reviews ?? []).Where(kv => ids.Contains(kv.Key) && Enum.IsDefined(kv.Value))
             .ToDictionary(kv => kv.Key, kv => kv.Value);
@@ -180,7 +180,7 @@ public sealed class MapPlan
             foreach (var state in kept) undo.Push(state);
         }
         // Copies are taken so later in-place edits to State leave the snapshot unchanged.
-        undo.Push(new MapPlanState { Layers = State.Layers!.ToList(), Reviews = new(State.Reviews!), Route = State.Route!.ToList() });
+        undo.Push(new MapPlanState { Dataset = State.Dataset, Layers = State.Layers!.ToList(), Reviews = new(State.Reviews!), Route = State.Route!.ToList() });
     }
 }
 
