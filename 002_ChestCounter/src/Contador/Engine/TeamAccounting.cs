@@ -23,7 +23,8 @@ public sealed class TeamAccounting
     public int OwnOtherRewards { get; init; }
     public int TeammateRewards { get; init; }
     public int EstimatedTeammateRewards { get; init; }
-    public string MemberSummary { get; init; } = "Todavía no hay compañeros identificados en este período.";
+    private const string NoMembers = "Todavía no hay compañeros identificados en este período.";
+    public string MemberSummary { get; init; } = NoMembers;
 
     public static TeamAccounting Create(List<MatchRecord> matches, IEnumerable<MatchRecord> sources)
     {
@@ -50,7 +51,7 @@ public sealed class TeamAccounting
             OwnOtherRewards = own.Count(find => !find.SourceIsChest),
             TeammateRewards = team.Count(find => find.OriginDirectlyObserved),
             EstimatedTeammateRewards = team.Count(find => !find.OriginDirectlyObserved),
-            MemberSummary = members.Count > 0 ? string.Join(" · ", members) : "Todavía no hay compañeros identificados en este período."
+            MemberSummary = members.Count > 0 ? string.Join(" · ", members) : NoMembers
         };
     }
 }
