@@ -99,6 +99,7 @@ public sealed class EngineJobTests : IDisposable
         var config = new Config { Profile = "e2", MatchDateFrom = Replays.Start.AddDays(-2).Date };
 
         Assert.Equal(["b"], Profiles.View(data, config).Matches.Select(m => m.SessionId));
+        Assert.Empty(Profiles.View(data, config).TeamReplaySources);
         Assert.Equal("e2", Profiles.Current(data, config)!.Key);
         Assert.False(MatchPeriod.Includes(data.Matches[0], new Config { MatchDateFrom = Replays.Start.AddDays(1), MatchDateThrough = Replays.Start }));
     }

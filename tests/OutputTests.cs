@@ -20,6 +20,7 @@ public sealed class OutputTests : IDisposable
         ReportWriter.WriteAll(store, new Config(), Data());
 
         Assert.Contains("Yo", File.ReadAllText(store.ReportPath));
+        Assert.Contains("Période: Tout l", File.ReadAllText(store.ReportPath));
         Assert.EndsWith("\"7\";\"0\";\"\";\"a.replay\"", File.ReadAllLines(store.CsvPath)[1]);
         Assert.Contains("<b>7", File.ReadAllText(store.OverlayPath));
     }

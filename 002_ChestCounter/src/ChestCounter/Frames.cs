@@ -65,7 +65,7 @@ namespace ChestCounter
 
                     // If the cursor cannot be placed (for example the window shrank), painting
                     // stops. Rows missing from next are repainted on the following Draw.
-                    try { Console.SetCursorPosition(0, row); } catch { break; }
+                    try { Console.SetCursorPosition(0, row); } catch { next.RemoveAt(next.Count - 1); break; }
                     var written = 0;
                     foreach (var seg in segments)
                     {

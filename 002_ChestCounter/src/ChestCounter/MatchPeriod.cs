@@ -33,19 +33,18 @@ public static class MatchPeriod
     }
 
     /// <summary>
-    /// The text is always in Spanish, whatever L.Code is. The "/" in the format comes out as the
-    /// current culture's date separator.
+    /// The text follows L.Code, and the dates are written with L.Culture.
     /// </summary>
     public static string Describe(Config config)
     {
-        var from = config.MatchDateFrom;
-        var through = config.MatchDateThrough;
-        if (from.HasValue && through.HasValue)
-            return $"Del {from.Value:dd/MM/yyyy} al {through.Value:dd/MM/yyyy}";
-        if (from.HasValue)
-            return $"Desde el {from.Value:dd/MM/yyyy}";
-        if (through.HasValue)
-            return $"Hasta el {through.Value:dd/MM/yyyy}";
-        return "Todo el historial";
+        var from = config.MatchDateFrom?.ToString("dd/MM/yyyy", L.Culture);
+        var through = config.MatchDateThrough?.ToString("dd/MM/yyyy", L.Culture);
+        if (from != null && through != null)
+            return L.T($"Du {from} au {through}", $"From {from} to {through}", $"Del {from} al {through}");
+        if (from != null)
+            return L.T($"Depuis le {from}", $"Since {from}", $"Desde el {from}");
+        if (through != null)
+            return L.T($"Jusqu'au {through}", $"Until {through}", $"Hasta el {through}");
+        return L.T("Tout l'historique", "Whole history", "Todo el historial");
     }
 }

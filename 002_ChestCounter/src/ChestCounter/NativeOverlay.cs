@@ -218,9 +218,13 @@ namespace ChestCounter
             // CreateFonts also sets _scale, so it must run before S is used below for the window's
             // initial size and position.
             CreateFonts();
-            _brushBg          = CreateSolidBrush(Rgb(18, 18, 22));
-            _brushBorder      = CreateSolidBrush(Rgb(58, 58, 66));
-            _brushLine        = CreateSolidBrush(Rgb(44, 44, 52));
+            // The brushes are made on the first run and kept, as the registered class still holds
+            // _brushBg after a stop.
+            if (_brushBg == IntPtr.Zero) {
+                _brushBg          = CreateSolidBrush(Rgb(18, 18, 22));
+                _brushBorder      = CreateSolidBrush(Rgb(58, 58, 66));
+                _brushLine        = CreateSolidBrush(Rgb(44, 44, 52));
+            }
 
             IntPtr hInstance = GetModuleHandleW(null);
             _wndProc = WndProc;
@@ -625,9 +629,9 @@ namespace ChestCounter
                 int rowsW = new[] {
                     Sc(14) + TextWidth(hdc, _fontHudSmall, state.Label + Sep + state.Value, out _hudSmallH),
                     TextWidth(hdc, _fontHudSmall, L.T("Cette session", "This session", "Esta sesión") + Sep + v.Session, out _),
-                    TextWidth(hdc, _fontHudSmall, "Última partida" + Sep + (v.Last ?? "—"), out _),
-                    TextWidth(hdc, _fontHudSmall, "Equipo (última)" + Sep + (v.LastTeamChests ?? "—"), out _),
-                    TextWidth(hdc, _fontHudSmall, "Tesoros" + Sep + v.Treasures, out _),
+                    TextWidth(hdc, _fontHudSmall, L.T("Dernière partie", "Last match", "Última partida") + Sep + (v.Last ?? "—"), out _),
+                    TextWidth(hdc, _fontHudSmall, L.T("Équipe (dernière)", "Team (last)", "Equipo (última)") + Sep + (v.LastTeamChests ?? "—"), out _),
+                    TextWidth(hdc, _fontHudSmall, L.T("Trésors", "Treasures", "Tesoros") + Sep + v.Treasures, out _),
                 }.Max();
 
                 // At scale 1, with blockW 40 and rowsW 180, the width is 22 + 8 + max(34 + 8 + 40,

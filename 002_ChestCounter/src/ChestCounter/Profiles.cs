@@ -62,9 +62,9 @@ public static class Profiles
         var p = Current(d, c);
         // With no match at all, d is returned as is.
         if (p is null) return d;
-        // Only Matches is narrowed to the account and period. ProcessedFiles and the header fields
-        // are taken from d.
-        return new TrackerData { Version = d.Version, AnalyzerVersion = d.AnalyzerVersion, CreatedUtc = d.CreatedUtc, Matches = d.Matches.Where(m => Key(m) == p.Key && MatchPeriod.Includes(m, c)).ToList(), ProcessedFiles = d.ProcessedFiles, TeamReplaySources = [.. d.TeamReplaySources, .. d.Matches] };
+        // Only Matches is narrowed to the account and period. ProcessedFiles, TeamReplaySources and
+        // the header fields are taken from d.
+        return new TrackerData { Version = d.Version, AnalyzerVersion = d.AnalyzerVersion, CreatedUtc = d.CreatedUtc, Matches = d.Matches.Where(m => Key(m) == p.Key && MatchPeriod.Includes(m, c)).ToList(), ProcessedFiles = d.ProcessedFiles, TeamReplaySources = d.TeamReplaySources };
     }
 
     /// <summary>Libellé du compte, avec le nombre de matchs et de coffres.</summary>

@@ -480,7 +480,7 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
               PrizeId = pz.PrizeId, FromGoldenChest = true,
               SourceContainerKey = pz.SourceKey,
               TimeExact = true,
-              SourceDestroyed = searches.Any(i => i.Destroyed && i.ActorKey == pz.Container),
+              SourceDestroyed = searches.Any(i => i.Destroyed && i.ActorKey == pz.SourceKey),
               ObtainedAtSeconds = MathF.Round(pz.Time, 1), SourceKind = kind,
               SourceBlueprint = blueprint, SourceIsChest = ChestKinds.IsChest(kind), SourceCertain = true });
         }

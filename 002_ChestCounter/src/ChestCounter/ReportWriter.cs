@@ -260,7 +260,7 @@ public static class ReportWriter
     ? ChestIcon
     : "<img class=\"brand-coin\" src=\"" + H(ReportBrandImage()) + "\" alt=\"Moneda de Contador\">")}<div><h1 class="pirate">{title}</h1>{(player.Length > 0 ? "<div class=\"who\"><b>" + H(player) + "</b></div>" : "")}</div></div>
 <span class="muted" style="font-size:13px">{updated}</span></header>
-<p class="who">Período: {H(MatchPeriod.Describe(config))}</p>
+<p class="who">{L.T("Période", "Period", "Período")}: {H(MatchPeriod.Describe(config))}</p>
 {LoadingCard(progress)}{ProfilesLine(profiles, player)}
 <section class="tiles">
   <div class="tile hero"><div class="k">{L.T("Coffres au total", "Chests in total", "Cofres en total")}</div><div class="v num">{total.ToString("N0", Fr)}</div><div class="l">{L.T("ouverts ou détruits par toi · " + sessionTotal.ToString("N0", Fr) + " depuis le lancement",

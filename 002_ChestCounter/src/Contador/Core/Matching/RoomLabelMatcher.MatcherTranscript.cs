@@ -164,9 +164,12 @@ public sealed partial class RoomLabelMatcher
                 break;
             }
 
-            // The seen set is keyed by match text.
-            seen.Add(match.Text);
-            output.Add(match);
+            // The seen set is keyed by match text, so a text already recorded is not added again.
+            if (seen.Add(match.Text))
+            {
+                output.Add(match);
+            }
+
             break;
         }
     }
@@ -351,9 +354,9 @@ public sealed partial class RoomLabelMatcher
         }
 
         var kinds = MergedChestBandKinds(segment);
-        // With one kind, or with every kind wanted, this returns false and the caller falls
+        // With one kind, or with no kind wanted, this returns false and the caller falls
         // through to the normal single append.
-        if (kinds.Count <= 1 || kinds.All(IsWantedChestKindSegment))
+        if (kinds.Count <= 1 || !kinds.Any(IsWantedChestKindSegment))
         {
             return false;
         }
