@@ -30,7 +30,7 @@ public static class ReplayLimits
         // Charge the allocation a malicious replay can force (declared count
         // times element size) against a per-replay budget, so a burst of
         // in-range collections cannot amplify into unbounded aggregate memory.
-        long cost = checked((long)count * elementBytes);
+        long cost = checked(count * elementBytes);
         // Outside any scope, the budget is created once and kept for the thread's lifetime.
         var budget = current ??= new Budget();
         // At the defaults, a maximal collection costs 262,144 × 64 = 16 MiB, so sixteen exhaust

@@ -360,7 +360,7 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
         {
             var stateActor = Channels[(int)channelIndex]?.ActorId;
             // PlayerId is preferred. PlayerID is the fallback.
-            var playerId = fortPlayerState.PlayerId.HasValue ? (int?)fortPlayerState.PlayerId : fortPlayerState.PlayerID;
+            var playerId = fortPlayerState.PlayerId.HasValue ? fortPlayerState.PlayerId : fortPlayerState.PlayerID;
             if (stateActor.HasValue && playerId.HasValue)
                 _playerStateToPlayerId[stateActor.Value] = playerId.Value;
         }
@@ -392,7 +392,7 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
             _pawnToPlayerState.TryGetValue(pawn, out var pawnState) && _playerStateToPlayerId.TryGetValue(pawnState, out var pid)
                 ? players.FirstOrDefault(p => p.Id == pid)?.PlayerName ?? $"pid{pid}"
                 : $"pawn{pawn}";
-        var target = (PlayerData)null;
+        PlayerData target = null;
         var recorderId = 0;
         var namedTargetFound = false;
         // with no/unknown name, fall back to the replay owner
@@ -534,7 +534,7 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
             var mine = search?.SearcherPawn is { } searcher && targetPawns.Contains(searcher);
             // a golden chest's client-event prize is the same chest the gizmo opened
             var goldenHere = treasure.Concat(teamTreasure).FirstOrDefault(f =>
-                f.FromGoldenChest && f.ObtainedAtSeconds is { } at && Math.Abs((float)at - h) <= 5);
+                f.FromGoldenChest && f.ObtainedAtSeconds is { } at && Math.Abs(at - h) <= 5);
             if (Environment.GetEnvironmentVariable("CHESTCOUNTER_DEBUG") == "1")
                 Console.Error.WriteLine($"DBG decide {h,7:F1}s {(goldenHere != null ? "GOLDEN" : mine ? "MINE" : search != null ? "OTHER" : "NO-SEARCH")} closest={(search == null ? "-" : $"{search.Time:F1}s {search.Label}")} by={(search?.SearcherPawn is { } bp ? (targetPawns.Contains(bp) ? "me" : teammatePawns.ContainsKey(bp) ? "mate" : "enemy") : "?")}");
             if (mine && goldenHere == null)

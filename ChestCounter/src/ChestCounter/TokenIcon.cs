@@ -8,7 +8,7 @@ public static class TokenIcon
         // BGRA of the gold the report uses (#FFC857).
         var pixels = new byte[size * size * 4];
         for (var i = 0; i < pixels.Length; i += 4)
-            (pixels[i], pixels[i + 1], pixels[i + 2], pixels[i + 3]) = ((byte)0x57, (byte)0xC8, (byte)0xFF, (byte)0xFF);
+            (pixels[i], pixels[i + 1], pixels[i + 2], pixels[i + 3]) = (0x57, 0xC8, 0xFF, 0xFF);
         return Png.Encode(size, size, pixels);
     }
 }

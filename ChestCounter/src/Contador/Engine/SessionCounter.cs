@@ -53,7 +53,7 @@ public sealed class SessionCounter
         return frame with
         {
             LastTeamChests = latest?.TeammateChestsOpened is >= 0
-                ? "≥ " + ((long)latest.ChestsOpened + TeamReplayReconciliation.Resolve(latest, view.TeamReplaySources).TeammateChests).ToString("N0", L.Culture) : null,
+                ? "≥ " + (latest.ChestsOpened + TeamReplayReconciliation.Resolve(latest, view.TeamReplaySources).TeammateChests).ToString("N0", L.Culture) : null,
             Session = L.N(count),
             Rows = frame.Rows.Select(r => r.Label == "Sesión"
                 ? r with

@@ -1,4 +1,5 @@
 using ChestCounter;
+using Unreal.Core;
 namespace Contador.Engine;
 public static class TeamReplayReconciliation
 {
@@ -53,7 +54,7 @@ public static class TeamReplayReconciliation
     public static MatchRecord ReadSource(string path)
     {
         var info=new FileInfo(path);
-        if(!info.Exists||info.Length>512L*1024*1024)throw new InvalidDataException("La repetición no existe o supera el límite admitido.");
+        if(!info.Exists||info.Length>ReplayLimits.MaxInputBytes)throw new InvalidDataException("La repetición no existe o supera el límite admitido.");
         // A null live state is rejected like a live one.
         if(ReplayHeaderProbe.IsLive(path)!=false||ReplayHeaderProbe.KeyMissing(path))throw new InvalidDataException("La repetición del compañero debe estar finalizada y tener su clave.");
         using var stream=info.OpenRead();
