@@ -315,7 +315,7 @@ namespace ChestCounter
                 case WM_SETCURSOR:
                     // The low word of lParam is the hit-test code. Returning 1 tells the system
                     // the cursor has already been set.
-                    if ((lParam.ToInt64() & 0xFFFF) == 1 /*HTCLIENT*/) {
+                    if ((lParam.ToInt64() & 0xFFFF) == HTCLIENT) {
                         SetCursor(LoadCursorW(IntPtr.Zero, IDC_HAND));
                         return new IntPtr(1);
                     }
