@@ -2,7 +2,7 @@ using System.Linq;
 
 namespace ChestCounter;
 
-/// <summary>Construit la vue de l'overlay (pur, testable sans Avalonia).</summary>
+/// <summary>Construit la vue de l'overlay (pur, testable sans WPF).</summary>
 public static class OverlayModel
 {
     public static string LastMatchCaption => L.T("dernière partie", "last match", "última partida");

@@ -7,7 +7,7 @@ namespace ChestCounter;
 /// comme avant les profils.</summary>
 public sealed record Profile(string Key, string Name, int Matches, int Chests, DateTime LastPlayed);
 
-/// <summary>Regroupement des matchs par compte. Module pur, testable sans disque ni Avalonia.</summary>
+/// <summary>Regroupement des matchs par compte. Module pur, testable sans disque ni WPF.</summary>
 public static class Profiles
 {
     /// <summary>Identifie le compte d'un match : l'ID Epic, ou à défaut le pseudo (comportement
