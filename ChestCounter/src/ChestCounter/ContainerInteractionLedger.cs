@@ -58,7 +58,6 @@ public sealed class ContainerInteractionLedger
         // Only a searched or destroyed state records an interaction. A null or false search is
         // just an observation.
         if (searched != true && !destroyed) return;
-        uint? eventPawn = channelState.Pawn;
         state.Consumed = true;
         // The index and generation let a later observation on the same channel fill in a missing
         // pawn.
@@ -66,7 +65,7 @@ public sealed class ContainerInteractionLedger
         state.EventChannel = channelState.Generation;
         // An event less than 0.5 s after its channel opened is an initial snapshot. For example,
         // opened at 10.0 and searched at 10.3.
-        events.Add(new(time, channelState.Key, label, eventPawn, destroyed, time - channelState.OpenedAt < .5f,
+        events.Add(new(time, channelState.Key, label, channelState.Pawn, destroyed, time - channelState.OpenedAt < .5f,
             position is { IsValid: true } ? position : null));
     }
 

@@ -601,7 +601,6 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
         teamTreasure.Sort((a, b) => (a.ObtainedAtSeconds ?? float.MaxValue).CompareTo(b.ObtainedAtSeconds ?? float.MaxValue));
         treasure.Sort((a, b) => (a.ObtainedAtSeconds ?? float.MaxValue).CompareTo(b.ObtainedAtSeconds ?? float.MaxValue));
         var info = replay.Info;
-        var header = replay.Header;
         var isOwner = recorder != null && targetPlayerStates.Contains((uint)recorder);
         // TeamStats describe the recorder, so they fill in the placement only for the owner.
         var placement = target?.Placement ?? (isOwner ? (int?)replay.TeamStats?.Position : null);
@@ -614,7 +613,7 @@ public sealed partial class ReplayAnalyzer : FortniteReplayReader.ReplayReader
             MatchStartUtc = replay.GameData?.UtcTimeStartedMatch ?? info?.Timestamp,
             DurationSeconds = (int?)(info?.LengthInMs / 1000),
             Playlist = replay.GameData?.CurrentPlaylist,
-            GameVersion = header?.Branch,
+            GameVersion = replay.Header?.Branch,
             PlayerName = target?.PlayerName,
             EpicId = target?.EpicId,
             TrackedByUsername = namedTargetFound,
