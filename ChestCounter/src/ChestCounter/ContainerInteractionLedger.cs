@@ -46,7 +46,7 @@ public sealed class ContainerInteractionLedger
         if (state.Consumed)
         {
             // Las carreras con la replicación pueden entregar el saqueo solo en el cierre del canal.
-            if (state.EventIndex >= 0 && state.EventChannel == channelState.Generation)
+            if (state.EventIndex >= 0 && state.EventGeneration == channelState.Generation)
             {
                 var current = events[state.EventIndex];
                 // 5 s protege contra pawns del lobby, pero admite agarres reales de principio de partida.
@@ -62,7 +62,7 @@ public sealed class ContainerInteractionLedger
         // The index and generation let a later observation on the same channel fill in a missing
         // pawn.
         state.EventIndex = events.Count;
-        state.EventChannel = channelState.Generation;
+        state.EventGeneration = channelState.Generation;
         // An event less than 0.5 s after its channel opened is an initial snapshot. For example,
         // opened at 10.0 and searched at 10.3.
         events.Add(new(time, channelState.Key, label, channelState.Pawn, destroyed, time - channelState.OpenedAt < .5f,
@@ -71,7 +71,7 @@ public sealed class ContainerInteractionLedger
 
     public sealed record Interaction(float Time, string Key, string Label, uint? Pawn, bool Destroyed, bool InitialSnapshot,
         ChestPosition? Position, bool LateAttribution = false);
-    private sealed class ContainerState { public bool Consumed; public int EventIndex = -1; public long EventChannel; }
+    private sealed class ContainerState { public bool Consumed; public int EventIndex = -1; public long EventGeneration; }
     private sealed class ChannelState(string key, float openedAt, long generation)
     {
         public string Key { get; } = key; public float OpenedAt { get; } = openedAt; public long Generation { get; } = generation; public uint? Pawn;
